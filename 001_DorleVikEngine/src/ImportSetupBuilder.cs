@@ -1,6 +1,5 @@
 using System.Data.Common;
 using DorleVik.Engine.Models;
-using DorleVik.Engine.Providers;
 
 namespace DorleVik.Engine;
 

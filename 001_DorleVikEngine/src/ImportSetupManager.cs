@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Text.Json;
 using DorleVik.Engine.Models;
-using DorleVik.Engine.Providers;
 using System.Text.Json.Serialization;
 
 namespace DorleVik.Engine;

@@ -1,5 +1,4 @@
 using DorleVik.Engine.Models;
-using DorleVik.Logging;
 
 namespace DorleVik.Engine;
 

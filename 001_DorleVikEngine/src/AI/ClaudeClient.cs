@@ -249,7 +249,7 @@ public class ClaudeClient : IDisposable
                                     Type = "tool_use",
                                     Id = $"stream_tool_{Guid.NewGuid().ToString("N")[..12]}",
                                     Name = "write_sql",
-                                    InputJson = JsonSerializer.SerializeToElement(input)
+                                    Input = JsonSerializer.SerializeToElement(input)
                                 };
 
                                 var msg = new MessageResponse

@@ -120,3 +120,53 @@ public class StreamChunk
     public static StreamChunk Text(string text) => new() { TextDelta = text };
     public static StreamChunk Done(MessageResponse msg) => new() { IsComplete = true, FinalMessage = msg };
 }
+
+public class ContentBlock
+{
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "text";
+
+    [JsonPropertyName("text")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? Text { get; set; }
+
+    [JsonPropertyName("id")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? Id { get; set; }
+
+    [JsonPropertyName("name")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("input")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public JsonElement? Input { get; set; }
+}
+
+public class Usage
+{
+    [JsonPropertyName("input_tokens")]
+    public int InputTokens { get; set; }
+
+    [JsonPropertyName("output_tokens")]
+    public int OutputTokens { get; set; }
+}
+
+/// <summary>
+/// Reads and writes ChatMessage.Content as either a JSON string or an array of content blocks.
+/// </summary>
+public class ChatMessageContentConverter : JsonConverter<object>
+{
+    public override object Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        => reader.TokenType == JsonTokenType.String
+            ? reader.GetString() ?? ""
+            : JsonSerializer.Deserialize<List<ContentBlock>>(ref reader, options) ?? new List<ContentBlock>();
+
+    public override void Write(Utf8JsonWriter writer, object value, JsonSerializerOptions options)
+    {
+        if (value is string text)
+            writer.WriteStringValue(text);
+        else
+            JsonSerializer.Serialize(writer, (IEnumerable<ContentBlock>)value, options);
+    }
+}

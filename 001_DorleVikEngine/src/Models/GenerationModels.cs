@@ -195,3 +195,95 @@ public class PackageRequest
     /// <summary>Absolute paths of generated files to include in the zip (e.g., data CSVs).</summary>
     public List<string>? FilePaths { get; set; }
 }
+
+public enum VolumeLevel
+{
+    Test,
+}
+
+public class CompanyParams
+{
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string? DBA { get; set; }
+    public string? Addr1 { get; set; }
+    public string? City { get; set; }
+    public string? State { get; set; }
+    public string? Zip1 { get; set; }
+    public string? FEIN { get; set; }
+    public string? SICCode { get; set; }
+    public short GeoState { get; set; }
+    public string? Industry { get; set; }
+}
+
+public class DivisionParams
+{
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public short? GeoState { get; set; }
+}
+
+public class DepartmentParams
+{
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}
+
+public class LocationParams
+{
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public string? City { get; set; }
+    public string? State { get; set; }
+    public string? County { get; set; }
+    public string? Zip1 { get; set; }
+    public short GeoState { get; set; }
+    public short GeoCounty { get; set; }
+    public short GeoCity { get; set; }
+    public bool InCity { get; set; }
+    /// <summary>This location's own tax categories; when empty the data volume's list is used.</summary>
+    public List<short> TaxCategories { get; set; } = new();
+}
+
+public class DataVolumeParams
+{
+    public DateTime StartPeriod { get; set; }
+    public DateTime EndPeriod { get; set; }
+    public VolumeLevel Volume { get; set; } = VolumeLevel.Test;
+    public int? CustomTransactionsPerLocationPerPeriod { get; set; }
+    public decimal? AnnualRevenueTarget { get; set; }
+    public List<short> TaxCategories { get; set; } = new();
+    public bool RandomizeTaxCategories { get; set; }
+    public bool AllReportingCombinations { get; set; }
+}
+
+public class CompanyResult
+{
+    public int CmpID { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}
+
+public class DivisionResult
+{
+    public int DivID { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}
+
+public class DepartmentResult
+{
+    public int DeptID { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}
+
+public class LocationResult
+{
+    public int LocID { get; set; }
+    public string Code { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+    public short GeoState { get; set; }
+    public short GeoCounty { get; set; }
+    public short GeoCity { get; set; }
+}

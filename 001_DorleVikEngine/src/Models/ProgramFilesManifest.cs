@@ -8,3 +8,7 @@ public class ProgramFilesManifest
     /// </summary>
     public List<ProgramFilesVersionInfo> Versions { get; set; } = new();
 }
+
+public class ProgramFilesVersionInfo
+{
+}

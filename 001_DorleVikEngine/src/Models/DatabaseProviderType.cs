@@ -1,0 +1,7 @@
+namespace DorleVik.Engine.Models;
+
+public enum DatabaseProviderType
+{
+    SqlServer,
+    Postgres,
+}
