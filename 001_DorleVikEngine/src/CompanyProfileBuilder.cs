@@ -129,7 +129,7 @@ public class CompanyProfileBuilder
             VALUES
             (@code, @name, @dba, @addr1, @city, @state, @zip1, @fein, @sic, @geoState,
              @guid, @weekends, @useTaxCal, @taxCalUpdate, @useDocMgr, @cmpType)
-            {(_isPostgres ? $"RETURNING {Q("")}" : $"; SELECT SCOPE_IDENTITY();")}";
+            {(_isPostgres ? $"RETURNING {Q("CmpID")}" : $"; SELECT SCOPE_IDENTITY();")}";
         AddParam(cmd, "@code", company.Code, 15);
         AddParam(cmd, "@name", company.Name, 50);
         AddParam(cmd, "@dba", company.DBA, 50);
@@ -154,7 +154,7 @@ public class CompanyProfileBuilder
     {
         await using var cmd = CreateCmd(conn);
         cmd.CommandText = $@"INSERT INTO {Q("Division")}
-            ({Q("")}, {Q("Code")}, {Q("Name")}, {Q("Deactivated")}, {Q("GeoState")})
+            ({Q("CmpID")}, {Q("Code")}, {Q("Name")}, {Q("Deactivated")}, {Q("GeoState")})
             VALUES (@cmpId, @code, @name, @deactivated, @geoState)
             {(_isPostgres ? $"RETURNING {Q("DivID")}" : $"; SELECT SCOPE_IDENTITY();")}";
         AddParam(cmd, "@cmpId", cmpId);
@@ -170,7 +170,7 @@ public class CompanyProfileBuilder
     {
         await using var cmd = CreateCmd(conn);
         cmd.CommandText = $@"INSERT INTO {Q("Department")}
-            ({Q("")}, {Q("DivID")}, {Q("Code")}, {Q("Name")}, {Q("Deactivated")})
+            ({Q("CmpID")}, {Q("DivID")}, {Q("Code")}, {Q("Name")}, {Q("Deactivated")})
             VALUES (@cmpId, @divId, @code, @name, @deactivated)
             {(_isPostgres ? $"RETURNING {Q("DeptID")}" : $"; SELECT SCOPE_IDENTITY();")}";
         AddParam(cmd, "@cmpId", cmpId);
@@ -186,7 +186,7 @@ public class CompanyProfileBuilder
     {
         await using var cmd = CreateCmd(conn);
         cmd.CommandText = $@"INSERT INTO {Q("Location")}
-            ({Q("")}, {Q("Code")}, {Q("Name")}, {Q("City")}, {Q("State")}, {Q("County")},
+            ({Q("CmpID")}, {Q("Code")}, {Q("Name")}, {Q("City")}, {Q("State")}, {Q("County")},
              {Q("Zip1")}, {Q("GeoState")}, {Q("InCity")}, {Q("MasterDeactivated")}, {Q("LocCreationDate")})
             VALUES (@cmpId, @code, @name, @city, @state, @county, @zip1, @geoState,
                     @inCity, @deactivated, @creationDate)
@@ -393,7 +393,7 @@ public class CompanyProfileBuilder
     private async Task InsertDataOptionsAsync(DbConnection conn, int cmpId)
     {
         await using var cmd = CreateCmd(conn);
-        cmd.CommandText = $@"INSERT INTO {Q("DataOptions")} ({Q("")}, {Q("DataProv")}, {Q("DataToBalTo")}, {Q("EntryType")}) VALUES (@cmpId, @dataProv, @dataToBalTo, @entryType)";
+        cmd.CommandText = $@"INSERT INTO {Q("DataOptions")} ({Q("CmpID")}, {Q("DataProv")}, {Q("DataToBalTo")}, {Q("EntryType")}) VALUES (@cmpId, @dataProv, @dataToBalTo, @entryType)";
         AddParam(cmd, "@cmpId", cmpId);
         AddParam(cmd, "@dataProv", (short)5);
         AddParam(cmd, "@dataToBalTo", (short)5);
@@ -419,7 +419,7 @@ public class CompanyProfileBuilder
         bool calcPen = _rng.NextDouble() < 0.25;
 
         cmd.CommandText = $@"INSERT INTO {Q("CompanyGlobalSettings")}
-            ({Q("")}, {Q("CalcInt")}, {Q("CalcPen")}, {Q("Preparer")}, {Q("PhoneNum")})
+            ({Q("CmpID")}, {Q("CalcInt")}, {Q("CalcPen")}, {Q("Preparer")}, {Q("PhoneNum")})
             VALUES (@cmpId, @calcInt, @calcPen, @preparer, @phone)";
         AddParam(cmd, "@cmpId", cmpId);
         AddParam(cmd, "@calcInt", calcInt);
@@ -440,7 +440,7 @@ public class CompanyProfileBuilder
 
         await using var cmd = CreateCmd(conn);
         cmd.CommandText = $@"INSERT INTO {Q("ReturnsActive")}
-            ({Q("")}, {Q("RetID")}, {Q("RegNum")}, {Q("FilingFreq")}, {Q("DueDay")}, {Q("FYStart")})
+            ({Q("CmpID")}, {Q("RetID")}, {Q("RegNum")}, {Q("FilingFreq")}, {Q("DueDay")}, {Q("FYStart")})
             VALUES (@cmpId, @retId, @regNum, @filingFreq, @dueDay, @fyStart)";
         AddParam(cmd, "@cmpId", cmpId);
         AddParam(cmd, "@retId", ret.RetID);
@@ -484,7 +484,7 @@ public class CompanyProfileBuilder
     private async Task InsertCompanyExtraTriggersAsync(DbConnection conn, int cmpId)
     {
         await using var cmd = CreateCmd(conn);
-        cmd.CommandText = $@"INSERT INTO {Q("CompanyExtraTriggers")} ({Q("")}, {Q("Blank")}) VALUES (@cmpId, 'a')";
+        cmd.CommandText = $@"INSERT INTO {Q("CompanyExtraTriggers")} ({Q("CmpID")}, {Q("Blank")}) VALUES (@cmpId, 'a')";
         AddParam(cmd, "@cmpId", cmpId);
         await cmd.ExecuteNonQueryAsync();
     }
@@ -507,7 +507,7 @@ public class CompanyProfileBuilder
         bool zeroSuppress = _rng.NextDouble() < 0.20;
 
         cmd.CommandText = $@"INSERT INTO {Q("PmtReqSettings")}
-            ({Q("")}, {Q("GeoState")}, {Q("PmtReqDate")}, {Q("PmtReqName1")}, {Q("PmtReqTitle1")}, {Q("ZeroSuppressionFlag")})
+            ({Q("CmpID")}, {Q("GeoState")}, {Q("PmtReqDate")}, {Q("PmtReqName1")}, {Q("PmtReqTitle1")}, {Q("ZeroSuppressionFlag")})
             VALUES (@cmpId, @geoState, @pmtReqDate, @name, @title, @zeroSuppress)";
         AddParam(cmd, "@cmpId", cmpId);
         AddParam(cmd, "@geoState", geoState);
@@ -575,7 +575,7 @@ public class CompanyProfileBuilder
         queryCmd.CommandText = $@"SELECT rrs.{Q("RuleID")}, rl.{Q("RuleType")}, rl.{Q("Label")}
             FROM {Q("ReturnsRuleSettings")} rrs
             JOIN {Q("ReturnRuleList")} rl ON rrs.{Q("RuleID")} = rl.{Q("RuleID")}
-            WHERE rrs.{Q("")} = @cmpId AND rrs.{Q("RetID")} = @retId";
+            WHERE rrs.{Q("CmpID")} = @cmpId AND rrs.{Q("RetID")} = @retId";
         AddParam(queryCmd, "@cmpId", cmpId);
         AddParam(queryCmd, "@retId", retId);
         var ruleSettings = new List<(int RuleID, byte RuleType, string Label)>();
@@ -590,7 +590,7 @@ public class CompanyProfileBuilder
                 await using var cmd = CreateCmd(conn);
                 cmd.CommandText = $@"UPDATE {Q("ReturnsRuleSettings")}
                     SET {Q("BoolVal")} = 1
-                    WHERE {Q("")} = @cmpId AND {Q("RetID")} = @retId AND {Q("RuleID")} = @ruleId";
+                    WHERE {Q("CmpID")} = @cmpId AND {Q("RetID")} = @retId AND {Q("RuleID")} = @ruleId";
                 AddParam(cmd, "@cmpId", cmpId);
                 AddParam(cmd, "@retId", retId);
                 AddParam(cmd, "@ruleId", ruleId);
@@ -602,7 +602,7 @@ public class CompanyProfileBuilder
                 await using var cmd = CreateCmd(conn);
                 cmd.CommandText = $@"UPDATE {Q("ReturnsRuleSettings")}
                     SET {Q("TextVal")} = @textVal
-                    WHERE {Q("")} = @cmpId AND {Q("RetID")} = @retId AND {Q("RuleID")} = @ruleId";
+                    WHERE {Q("CmpID")} = @cmpId AND {Q("RetID")} = @retId AND {Q("RuleID")} = @ruleId";
                 AddParam(cmd, "@cmpId", cmpId);
                 AddParam(cmd, "@retId", retId);
                 AddParam(cmd, "@ruleId", ruleId);
@@ -617,7 +617,7 @@ public class CompanyProfileBuilder
                     await using var cmd = CreateCmd(conn);
                     cmd.CommandText = $@"UPDATE {Q("ReturnsRuleSettings")}
                         SET {Q("ListVal")} = @listVal
-                        WHERE {Q("")} = @cmpId AND {Q("RetID")} = @retId AND {Q("RuleID")} = @ruleId";
+                        WHERE {Q("CmpID")} = @cmpId AND {Q("RetID")} = @retId AND {Q("RuleID")} = @ruleId";
                     AddParam(cmd, "@cmpId", cmpId);
                     AddParam(cmd, "@retId", retId);
                     AddParam(cmd, "@ruleId", ruleId);
@@ -656,7 +656,7 @@ public class CompanyProfileBuilder
             FROM {Q("ReturnsSpecSettings")} rss
             JOIN {Q("ReturnDefinition")} rd ON rss.{Q("RetID")} = rd.{Q("RetID")}
             JOIN {Q("FormSpecificSettings")} fss ON rd.{Q("FormID")} = fss.{Q("FormID")} AND rss.{Q("SettingID")} = fss.{Q("SettingID")}
-            WHERE rss.{Q("")} = @cmpId AND rss.{Q("RetID")} = @retId";
+            WHERE rss.{Q("CmpID")} = @cmpId AND rss.{Q("RetID")} = @retId";
         AddParam(queryCmd, "@cmpId", cmpId);
         AddParam(queryCmd, "@retId", retId);
         var specsToRandomize = new List<(int SpecID, byte FieldType, string Label, byte MaxWidth)>();
@@ -673,7 +673,7 @@ public class CompanyProfileBuilder
                     await using var cmd = CreateCmd(conn);
                     cmd.CommandText = $@"UPDATE {Q("ReturnsSpecSettings")}
                         SET {Q("BoolVal")} = 1
-                        WHERE {Q("")} = @cmpId AND {Q("RetID")} = @retId AND {Q("SettingID")} = @settingId";
+                        WHERE {Q("CmpID")} = @cmpId AND {Q("RetID")} = @retId AND {Q("SettingID")} = @settingId";
                     AddParam(cmd, "@cmpId", cmpId);
                     AddParam(cmd, "@retId", retId);
                     AddParam(cmd, "@settingId", specId);
@@ -688,7 +688,7 @@ public class CompanyProfileBuilder
                     await using var cmd = CreateCmd(conn);
                     cmd.CommandText = $@"UPDATE {Q("ReturnsSpecSettings")}
                         SET {Q("TextVal")} = @textVal
-                        WHERE {Q("")} = @cmpId AND {Q("RetID")} = @retId AND {Q("SettingID")} = @settingId";
+                        WHERE {Q("CmpID")} = @cmpId AND {Q("RetID")} = @retId AND {Q("SettingID")} = @settingId";
                     AddParam(cmd, "@cmpId", cmpId);
                     AddParam(cmd, "@retId", retId);
                     AddParam(cmd, "@settingId", specId);
@@ -795,7 +795,7 @@ public class CompanyProfileBuilder
     {
         await using var cmd = CreateCmd(conn);
         cmd.CommandText = $@"INSERT INTO {Q("CompanyDeductions")}
-            ({Q("")}, {Q("DedType")}, {Q("CatID")}, {Q("Code1")}, {Q("Code2")}, {Q("Code3")},
+            ({Q("CmpID")}, {Q("DedType")}, {Q("CatID")}, {Q("Code1")}, {Q("Code2")}, {Q("Code3")},
              {Q("Code4")}, {Q("Code5")}, {Q("Code6")}, {Q("Code7")}, {Q("Code8")}, {Q("Code9")},
              {Q("Code10")}, {Q("DftCat")})
             VALUES (@cmpId, @dedType, @catId, @code, '', '', '', '', '', '', '', '', '', 0)";
@@ -810,7 +810,7 @@ public class CompanyProfileBuilder
     {
         await using var cmd = CreateCmd(conn);
         cmd.CommandText = $@"INSERT INTO {Q("StateDeductions")}
-            ({Q("")}, {Q("GeoState")}, {Q("DedType")}, {Q("CatID")}, {Q("Code1")}, {Q("Code2")},
+            ({Q("CmpID")}, {Q("GeoState")}, {Q("DedType")}, {Q("CatID")}, {Q("Code1")}, {Q("Code2")},
              {Q("Code3")}, {Q("Code4")}, {Q("Code5")}, {Q("Code6")}, {Q("Code7")}, {Q("Code8")},
              {Q("Code9")}, {Q("Code10")}, {Q("DftCat")})
             VALUES (@cmpId, @gs, @dedType, @catId, @code, '', '', '', '', '', '', '', '', '', 0)";

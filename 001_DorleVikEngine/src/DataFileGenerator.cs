@@ -179,7 +179,7 @@ public class DataFileGenerator
             cells.Select(c => c.IsText ? config.TextQualifier + c.Value + config.TextQualifier : c.Value));
     }
 
-    private static string Amount(decimal value) => value.ToString("0.00", CultureInfo.InvariantCulture);
+    private static string Amount(decimal value) => Math.Round(value, 2).ToString("0.00", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// County and city pairs of a state with a CityReporting or CountyReporting row in force in the

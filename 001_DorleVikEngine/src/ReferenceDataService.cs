@@ -236,7 +236,7 @@ public class ReferenceDataService
         cmd.CommandText = $@"SELECT cd.{Q("CatID")}, dc.{Q("Category")}, cd.{Q("DedType")}, cd.{Q("Code1")}
             FROM {Q("CompanyDeductions")} cd
             JOIN {Q("DeductionCategories")} dc ON cd.{Q("CatID")} = dc.{Q("CatID")}
-            WHERE cd.{Q("CMPId")} = @cmpId
+            WHERE cd.{Q("CmpID")} = @cmpId
             ORDER BY cd.{Q("DedType")}, cd.{Q("CatID")}";
         AddParam(cmd, "@cmpId", cmpId);
 
@@ -260,7 +260,7 @@ public class ReferenceDataService
         var states = new List<short>();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = $@"SELECT DISTINCT {Q("GeoState")} FROM {Q("Location")}
-            WHERE {Q("CMPId")} = @cmpId AND {Q("MasterDeactivated")} = 0 AND {Q("GeoState")} > 0";
+            WHERE {Q("CmpID")} = @cmpId AND {Q("MasterDeactivated")} = 0 AND {Q("GeoState")} > 0";
         AddParam(cmd, "@cmpId", cmpId);
 
         using var reader = await cmd.ExecuteReaderAsync();

@@ -118,7 +118,7 @@ public class ReturnConfigurator
     {
         var retIds = new HashSet<int>();
         await using var cmd = conn.CreateCommand();
-        cmd.CommandText = $"SELECT {Q("RetID")} FROM {Q("ReturnsActive")} WHERE {Q("")} = @cmpId";
+        cmd.CommandText = $"SELECT {Q("RetID")} FROM {Q("ReturnsActive")} WHERE {Q("CmpID")} = @cmpId";
         AddParam(cmd, "@cmpId", cmpId);
         await using var reader = await cmd.ExecuteReaderAsync();
         while (await reader.ReadAsync())
@@ -156,7 +156,7 @@ public class ReturnConfigurator
     {
         await using var cmd = conn.CreateCommand();
         if (txn != null) cmd.Transaction = txn;
-        cmd.CommandText = $"SELECT COUNT(1) FROM {Q("ReturnsActive")} WHERE {Q("")} = @cmpId AND {Q("RetID")} = @retId";
+        cmd.CommandText = $"SELECT COUNT(1) FROM {Q("ReturnsActive")} WHERE {Q("CmpID")} = @cmpId AND {Q("RetID")} = @retId";
         AddParam(cmd, "@cmpId", cmpId);
         AddParam(cmd, "@retId", retId);
         var count = (await cmd.ExecuteScalarAsync())!;
@@ -168,7 +168,7 @@ public class ReturnConfigurator
         await using var cmd = conn.CreateCommand();
         if (txn != null) cmd.Transaction = txn;
         cmd.CommandText = $@"
-            INSERT INTO {Q("ReturnsActive")} ({Q("")}, {Q("RetID")}, {Q("RegNum")}, {Q("FilingFreq")}, {Q("DueDay")}, {Q("FYStart")})
+            INSERT INTO {Q("ReturnsActive")} ({Q("CmpID")}, {Q("RetID")}, {Q("RegNum")}, {Q("FilingFreq")}, {Q("DueDay")}, {Q("FYStart")})
             VALUES (@cmpId, @retId, @regNum, @filingFreq, @dueDay, @fyStart)";
         AddParam(cmd, "@cmpId", cmpId);
         AddParam(cmd, "@retId", ret.RetID);
