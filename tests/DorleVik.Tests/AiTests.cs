@@ -6,7 +6,7 @@ namespace DorleVik.Tests;
 
 public sealed class AiProviderFixture : IDisposable
 {
-    public ServerProcess Server { get; } = new("stubs/AiProvider", TestFolders.Root);
+    public ServerProcess Server { get; } = new("stubs/AiProvider/AiProvider", TestFolders.Root);
     public AIProviderConfig Config(string family = "claude", string model = "claude-test")
         => new() { BaseUrl = Server.Url, ApiKey = "test-key", ModelFamily = family, ModelName = model };
     public void Dispose() => Server.Dispose();
