@@ -194,14 +194,8 @@ public class DataFileGenerator
             UNION ALL
             SELECT {Q("GeoCounty")}, 0, {Q("TaxCatCode")} FROM {Q("CountyReporting")} WHERE {inForce}
             ORDER BY 1, 2";
-        var gs = cmd.CreateParameter();
-        gs.ParameterName = "@gs";
-        gs.Value = geoState;
-        cmd.Parameters.Add(gs);
-        var asOf = cmd.CreateParameter();
-        asOf.ParameterName = "@asOf";
-        asOf.Value = month;
-        cmd.Parameters.Add(asOf);
+        AddParam(cmd, "@gs", geoState);
+        AddParam(cmd, "@asOf", month);
 
         var byPair = new Dictionary<(short, short), ReportingJurisdiction>();
         await using var reader = await cmd.ExecuteReaderAsync();
@@ -215,5 +209,13 @@ public class DataFileGenerator
             if (taxCategories.Contains(cat)) j.TaxCats.Add(cat);
         }
         return byPair.Values.ToList();
+    }
+
+    private static void AddParam(DbCommand cmd, string name, object? value)
+    {
+        var p = cmd.CreateParameter();
+        p.ParameterName = name;
+        p.Value = value ?? DBNull.Value;
+        cmd.Parameters.Add(p);
     }
 }
