@@ -381,7 +381,7 @@ public class CompanyProfileBuilder
 
     private static string GenerateRegNumber(int maxLen)
     {
-        int len = Math.Min(maxLen, _rng.Next(3, maxLen + 1));
+        int len = Math.Min(maxLen, _rng.Next(Math.Min(3, maxLen), maxLen + 1));
         var chars = new char[len];
         for (int i = 0; i < len; i++)
             chars[i] = (char)('0' + _rng.Next(10));

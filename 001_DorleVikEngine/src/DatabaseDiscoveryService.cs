@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 
@@ -39,12 +40,11 @@ namespace DorleVik.Engine
             if (dbNames.Count == 0)
                 throw new InvalidOperationException("No vitr-na-master-* databases found on the server.");
 
-            // Suffixes shorter than seven characters cannot hold a yyyy-MM prefix and are dropped;
-            // ordinal descending order then puts the newest month first. If every name is dropped,
-            // First throws.
+            // Suffixes that do not start with a yyyy-MM month are dropped; ordinal descending order
+            // then puts the newest month first. If every name is dropped, First throws.
             var latest = dbNames
                 .Select(n => new { Name = n, Suffix = n.Replace("vitr-na-master-", "") })
-                .Where(x => x.Suffix.Length >= 7)
+                .Where(x => Regex.IsMatch(x.Suffix, @"^\d{4}-\d{2}"))
                 .OrderByDescending(x => x.Suffix)
                 .First();
 

@@ -8,8 +8,8 @@ namespace DorleVik.Engine
     public static class DatabaseVersionChecker
     {
         /// <summary>
-        /// Query DatabaseReleaseInfo for the maximum Version, MifMonth, and Update
-        /// from the connected database. Returns null if the table holds no release.
+        /// Query DatabaseReleaseInfo for the latest release, the row with the highest Version and
+        /// then Update, from the connected database. Returns null if the table holds no release.
         /// </summary>
         public static async Task<DatabaseReleaseVersion?> GetReleaseInfoAsync(DbConnection conn, bool isPostgres = false)
         {
@@ -17,12 +17,11 @@ namespace DorleVik.Engine
             // PostgreSQL folds unquoted names to lower case, so the mixed-case identifiers are
             // double-quoted; SQL Server brackets Update because it is a reserved word.
             cmd.CommandText = isPostgres
-                ? @"SELECT MAX(""Version""), MAX(""MifMonth""), MAX(""Update"") FROM ""DatabaseReleaseInfo"""
-                : "SELECT MAX(Version), MAX(MifMonth), MAX([Update]) FROM DatabaseReleaseInfo";
+                ? @"SELECT ""Version"", ""MifMonth"", ""Update"" FROM ""DatabaseReleaseInfo"" ORDER BY ""Version"" DESC, ""Update"" DESC LIMIT 1"
+                : "SELECT TOP 1 Version, MifMonth, [Update] FROM DatabaseReleaseInfo ORDER BY Version DESC, [Update] DESC";
 
             await using var reader = await cmd.ExecuteReaderAsync();
-            // MAX over an empty table still yields one row of nulls, so the null check on Version,
-            // not ReadAsync, is what reports no release.
+            // An empty table yields no row; a row without a Version is no release either.
             if (!await reader.ReadAsync() || reader.IsDBNull(0))
                 return null;
 

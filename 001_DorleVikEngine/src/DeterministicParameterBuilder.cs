@@ -133,7 +133,7 @@ public class DeterministicParameterBuilder
 
         var parameters = new GenerationParameters
         {
-            Description = $"Deterministic generation: {string.Join(", ", request.StateAbbreviations)} | {request.LocationCount} locations | Seed={request.Seed.GetValueOrDefault()}",
+            Description = $"Deterministic generation: {string.Join(", ", request.StateAbbreviations)} | {request.LocationCount} locations | Seed={seed}",
             Company = new CompanyParams
             {
                 Code = request.CompanyCode,

@@ -121,7 +121,7 @@ public class ImportSetupManager
 
     /// <summary>
     /// Loads an import setup profile into the database, creating a new ImportSetups row
-    /// with all child ImportSetupFields rows.
+    /// with all child ImportSetupFields rows in one transaction: a failing row leaves none behind.
     /// </summary>
     public async Task<int> LoadSetupAsync(DbConnection connection,
         ImportSetupProfile profile, string? newName = null)
@@ -133,7 +133,8 @@ public class ImportSetupManager
 
         // The source ImpSetupID is excluded from the insert and replaced by the ID the target
         // database generates.
-        var newSetupId = await InsertAndGetIdentityAsync(connection, "ImportSetups", setupData, "ImpSetupID");
+        await using var txn = await connection.BeginTransactionAsync();
+        var newSetupId = await InsertAndGetIdentityAsync(connection, txn, "ImportSetups", setupData, "ImpSetupID");
 
         // Insert fields
         foreach (var field in profile.Fields)
@@ -146,9 +147,10 @@ public class ImportSetupManager
 
             // Every key in the row becomes a column name, so the target tables must have the same
             // columns as the source.
-            await InsertRowAsync(connection, "ImportSetupFields", fieldData);
+            await InsertRowAsync(connection, txn, "ImportSetupFields", fieldData);
         }
 
+        await txn.CommitAsync();
         return newSetupId;
     }
 
@@ -212,7 +214,7 @@ public class ImportSetupManager
     /// <summary>
     /// Inserts a row and returns the generated identity value.
     /// </summary>
-    private async Task<int> InsertAndGetIdentityAsync(DbConnection connection, string tableName,
+    private async Task<int> InsertAndGetIdentityAsync(DbConnection connection, DbTransaction txn, string tableName,
         Dictionary<string, object?> row, string identityColumn)
     {
         // Exclude identity column from insert
@@ -223,6 +225,7 @@ public class ImportSetupManager
         var paramList = string.Join(", ", columns.Select((_, i) => $"@p{i}"));
 
         await using var cmd = connection.CreateCommand();
+        cmd.Transaction = txn;
         if (_isPostgres)
             cmd.CommandText = $"INSERT INTO {Q(tableName)} ({colList}) VALUES ({paramList}) RETURNING {Q(identityColumn)}";
         else
@@ -245,13 +248,14 @@ public class ImportSetupManager
     /// <summary>
     /// Inserts a row without identity.
     /// </summary>
-    private async Task InsertRowAsync(DbConnection connection, string tableName, Dictionary<string, object?> row)
+    private async Task InsertRowAsync(DbConnection connection, DbTransaction txn, string tableName, Dictionary<string, object?> row)
     {
         var columns = row.Keys.ToList();
         var colList = string.Join(", ", columns.Select(c => Q(c)));
         var paramList = string.Join(", ", columns.Select((_, i) => $"@p{i}"));
 
         await using var cmd = connection.CreateCommand();
+        cmd.Transaction = txn;
         cmd.CommandText = $"INSERT INTO {Q(tableName)} ({colList}) VALUES ({paramList})";
 
         for (var i = 0; i < columns.Count; i++)

@@ -61,7 +61,7 @@ public class ReturnConfigurator
         var configured = 0;
         var skipped = 0;
 
-        var txn = await conn.BeginTransactionAsync();
+        await using var txn = await conn.BeginTransactionAsync();
         try
         {
             foreach (var ret in missing)

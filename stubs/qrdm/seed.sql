@@ -46,7 +46,7 @@ INSERT INTO "ReturnDefinitionHistory" VALUES (100, 'x', '2020-01-01', NULL), (10
 
 INSERT INTO "ReturnRuleList" VALUES (1, 100, 0, 'Round amounts'), (2, 100, 1, 'Account code'), (3, 100, 3, 'Filing method'), (4, 200, 3, 'Payment method');
 INSERT INTO "ReturnRuleOptionList" VALUES (1, 3), (2, 3), (3, 4);
-INSERT INTO "FormSpecificSettings" VALUES (1, 1, 0, 'E-file', 1), (1, 2, 1, 'Owner name', 30), (1, 3, 1, 'PIN code', 6), (2, 4, 1, 'Contact email', 40);
+INSERT INTO "FormSpecificSettings" VALUES (1, 1, 0, 'E-file', 1), (1, 2, 1, 'Owner name', 30), (1, 3, 1, 'PIN code', 1), (2, 4, 1, 'Contact email', 40);
 
 INSERT INTO "StateSpecificSettings" VALUES (1, 3, 0, 'Has physical presence'), (2, 3, 1, 'Local registration number'),
     (3, 3, 2, 'Files sales tax'), (4, 3, 3, 'Section label'), (5, 6, 2, 'Food for consumer'), (6, 6, 1, 'Branch code');

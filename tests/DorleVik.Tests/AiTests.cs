@@ -31,6 +31,12 @@ public class AiTests(AiProviderFixture ai) : IClassFixture<AiProviderFixture>
             var config = AIProviderConfig.Load();
             Assert.Equal(("http://127.0.0.1:9/", "file-key", "claude-env"), (config.BaseUrl, config.ApiKey, config.ModelName));
             config.Validate();
+
+            // A folder passed in is read from any working directory, and the family follows the model's name.
+            Environment.CurrentDirectory = cwd;
+            Environment.SetEnvironmentVariable("AI_MODEL_NAME", "llama3-8b");
+            var other = AIProviderConfig.Load(dir);
+            Assert.Equal(("file-key", "llama", false), (other.ApiKey, other.ModelFamily, other.IsClaude));
         }
         finally
         {
@@ -65,7 +71,7 @@ public class AiTests(AiProviderFixture ai) : IClassFixture<AiProviderFixture>
         var done = chunks[^1];
         Assert.True(done.IsComplete);
         Assert.Equal("hello there world", done.FinalMessage!.GetText());
-        Assert.Equal(3, done.FinalMessage.TokenUsage!.OutputTokens);
+        Assert.Equal((3, 3), (done.FinalMessage.TokenUsage!.InputTokens, done.FinalMessage.TokenUsage.OutputTokens));
 
         var history = new List<ChatMessage> { ChatMessage.User("first"), ChatMessage.FromResponse(done.FinalMessage), ChatMessage.User("run search_tables please") };
         var tool = (await client.StreamAsync(history, tools: Tools).ToListAsync()).Single().FinalMessage!;
@@ -81,12 +87,18 @@ public class AiTests(AiProviderFixture ai) : IClassFixture<AiProviderFixture>
         using var client = new ClaudeClient(ai.Config());
         Assert.Equal("hello world", (await client.CallAsync(new[] { ChatMessage.User("hello world") })).GetText());
 
+        var sharedTempFile = Path.Combine(Path.GetTempPath(), "dorlevik_debug_request.json");
+        File.Delete(sharedTempFile);
         var chunks = await client.StreamAsync(new[] { ChatMessage.User("hello streamed world") }).ToListAsync();
         Assert.Equal("hello streamed world", string.Concat(chunks.Select(c => c.TextDelta)));
+        var done = Assert.Single(chunks, c => c.IsComplete).FinalMessage!;
+        Assert.Equal(("hello streamed world", "end_turn", 3, 3), (done.GetText(), done.StopReason, done.TokenUsage!.InputTokens, done.TokenUsage.OutputTokens));
+        Assert.False(File.Exists(sharedTempFile));
 
-        var tool = (await client.StreamAsync(new[] { ChatMessage.User("use generate_sql") }, Tools).ToListAsync()).Single(c => c.IsComplete);
-        var call = Assert.Single(tool.FinalMessage!.GetToolCalls());
-        Assert.Equal("use generate_sql", call.Input!.Value.GetProperty("message").GetString());
+        var tool = (await client.StreamAsync(new[] { ChatMessage.User("use generate_sql then search_tables") }, Tools).ToListAsync()).Single(c => c.IsComplete);
+        var calls = tool.FinalMessage!.GetToolCalls();
+        Assert.Equal(new[] { "generate_sql", "search_tables" }, calls.Select(c => c.Name));
+        Assert.All(calls, call => Assert.Equal("use generate_sql then search_tables", call.Input!.Value.GetProperty("message").GetString()));
     }
 
     [Fact]
@@ -98,5 +110,7 @@ public class AiTests(AiProviderFixture ai) : IClassFixture<AiProviderFixture>
 
         using var llama = new ModelOrchestrator(ai.Config("llama", "llama3-8b"));
         Assert.Equal("hi llama", await llama.ChatAsync("hi llama", Array.Empty<string>(), llama.GetDefaultTools()));
+        // The tools reach an OpenAI-compatible provider too, whose tool call carries no text.
+        Assert.Equal("", await llama.ChatAsync("use search_tables", Array.Empty<string>(), llama.GetDefaultTools()));
     }
 }

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using DorleVik.Engine;
 using DorleVik.Engine.Models;
 using Xunit;
@@ -101,6 +102,11 @@ public class QueryTests(QrdmFixture db)
         Assert.Equal(fields.Select(f => (f.FieldID, f.Start, f.Width)),
             (await builder.LoadFieldsAsync(conn, copyId)).Select(f => (f.FieldID, f.Start, f.Width)));
         await Assert.ThrowsAsync<InvalidOperationException>(() => manager.ExtractSetupAsync(conn, -1, null, null));
+
+        // A field row the target table can't hold leaves no part of the setup behind.
+        loaded.Fields[^1]["NoSuchColumn"] = 1;
+        await Assert.ThrowsAnyAsync<DbException>(() => manager.LoadSetupAsync(conn, loaded, "Broken setup"));
+        Assert.DoesNotContain(await manager.GetAllSetupsAsync(conn), s => s.Name == "Broken setup");
     }
 
     [Fact]
@@ -132,6 +138,9 @@ public class QueryTests(QrdmFixture db)
         Assert.Equal(41, await db.Provider.GetDatabaseVersionAsync(conn));
 
         await using var txn = await conn.BeginTransactionAsync();
+        // An older version's higher update is not paired with the latest version.
+        await QrdmFixture.ExecAsync(conn, "INSERT INTO \"DatabaseReleaseInfo\" VALUES (40, '2026-01-01', 9)");
+        Assert.Equal("2026-04 (v41, update 5)", (await DatabaseVersionChecker.GetReleaseInfoAsync(conn, isPostgres: true))!.DisplayVersion);
         await QrdmFixture.ExecAsync(conn, "DELETE FROM \"DatabaseReleaseInfo\"");
         Assert.Null(await DatabaseVersionChecker.GetReleaseInfoAsync(conn, isPostgres: true));
         await txn.RollbackAsync();

@@ -50,7 +50,8 @@ public class AIProviderConfig
         : $"{ModelFamily}/{ModelName}";
 
     /// <summary>
-    /// Load from environment variables + appsettings.json
+    /// Load from environment variables + appsettings.json, in configDir when given, else in the
+    /// working directory.
     /// </summary>
     public static AIProviderConfig Load(string? configDir = null)
     {
@@ -60,7 +61,7 @@ public class AIProviderConfig
         var configPaths = new[] { "appsettings.json", "appsettings.local.json", "../appsettings.json" };
         // Files are read in order and each later file overwrites the earlier values, so
         // "../appsettings.json" wins when present.
-        foreach (var path in configPaths)
+        foreach (var path in configPaths.Select(p => Path.Combine(configDir ?? "", p)))
         {
             if (File.Exists(path))
             {
@@ -68,8 +69,8 @@ public class AIProviderConfig
                 {
                     var json = File.ReadAllText(path);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
-                    // Only the "Claude" entry under "AIProviders" is read; ModelFamily, timeouts
-                    // and flags keep their defaults.
+                    // Only the "Claude" entry under "AIProviders" is read; timeouts and flags keep
+                    // their defaults.
                     if (doc.RootElement.TryGetProperty("AIProviders", out var providers))
                     {
                         if (providers.TryGetProperty("Claude", out var claude))
@@ -96,6 +97,10 @@ public class AIProviderConfig
         if (!string.IsNullOrWhiteSpace(envBase)) config.BaseUrl = envBase;
         if (!string.IsNullOrWhiteSpace(envKey)) config.ApiKey = envKey;
         if (!string.IsNullOrWhiteSpace(envModel)) config.ModelName = envModel;
+
+        // The family is the model name's leading letters: "claude" for "claude-sonnet-4-6",
+        // "llama" for "llama3-8b-8192".
+        config.ModelFamily = new string(config.ModelName.TakeWhile(char.IsLetter).ToArray());
 
         return config;
     }

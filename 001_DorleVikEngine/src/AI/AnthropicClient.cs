@@ -219,11 +219,15 @@ public class AnthropicClient : IAIClient, IDisposable
                             finalMessage.StopReason = stopReason.GetString();
                         }
 
-                        // Usage from message_delta replaces the whole usage object taken from
-                        // message_start rather than merging into it.
+                        // Usage from message_delta is merged into the usage taken from message_start:
+                        // the counts it carries replace theirs, the input count usually stays.
                         if (md.RootElement.TryGetProperty("usage", out var usageEl) && finalMessage != null)
                         {
-                            finalMessage.TokenUsage = JsonSerializer.Deserialize<Usage>(usageEl, JsonOptions);
+                            finalMessage.TokenUsage ??= new Usage();
+                            if (usageEl.TryGetProperty("input_tokens", out var inputEl))
+                                finalMessage.TokenUsage.InputTokens = inputEl.GetInt32();
+                            if (usageEl.TryGetProperty("output_tokens", out var outputEl))
+                                finalMessage.TokenUsage.OutputTokens = outputEl.GetInt32();
                         }
                     }
                     break;

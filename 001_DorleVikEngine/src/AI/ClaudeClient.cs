@@ -63,14 +63,16 @@ public class ClaudeClient : IDisposable
     }
 
     /// <summary>
-    /// Debug: log request body to Debug.WriteLine and a temp file.
+    /// Debug: log request body to Debug.WriteLine and a file in the user's own log folder.
     /// </summary>
     private static void LogRequest(string json)
     {
         Debug.WriteLine($"[ClaudeClient] Request Body: {json}");
         try
         {
-            var logPath = Path.Combine(Path.GetTempPath(), "dorlevik_debug_request.json");
+            var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorleVik", "Logs");
+            Directory.CreateDirectory(logDir);
+            var logPath = Path.Combine(logDir, "dorlevik_debug_request.json");
             File.WriteAllText(logPath, json);
             Debug.WriteLine($"[ClaudeClient] Request logged to {logPath}");
         }
@@ -114,7 +116,7 @@ public class ClaudeClient : IDisposable
             // built once above.
             var json = JsonSerializer.Serialize(request);
 
-            // Debug: log full request body to console + temp file
+            // Debug: log full request body to console + the user's log folder
             LogRequest(json);
 
             var httpRequest = new HttpRequestMessage(HttpMethod.Post, "v1/messages");
@@ -123,7 +125,7 @@ public class ClaudeClient : IDisposable
 
             // ResponseHeadersRead returns once headers arrive, so the body can be read line by
             // line as events stream in instead of being buffered whole.
-            var response = await _http.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead, ct);
+            using var response = await _http.SendAsync(httpRequest, HttpCompletionOption.ResponseHeadersRead, ct);
 
             // Each 429 waits its slot in retryDelays, so the full wait before giving up is
             // 5+10+20+5*30 = 185 seconds, plus request time.
@@ -156,9 +158,12 @@ public class ClaudeClient : IDisposable
             // Holds the last "event:" name; each following "data:" line is interpreted by it until
             // the next event line replaces it.
             string? currentEvent = null;
-            // Every partial_json fragment goes to key 0, so fragments from several tool blocks
-            // would be concatenated into one string.
+            // partial_json fragments are kept by their block's index, and each tool block's id and
+            // name by the same index from content_block_start.
             var toolInputAccum = new Dictionary<int, System.Text.StringBuilder>();
+            var toolBlocks = new Dictionary<int, ContentBlock>();
+            // The message_start message, completed by message_delta, is the Done of a text reply.
+            MessageResponse? started = null;
 
             while (!reader.EndOfStream)
             {
@@ -190,7 +195,18 @@ public class ClaudeClient : IDisposable
                     using var doc = JsonDocument.Parse(data);
                     var root = doc.RootElement;
 
-                    if (currentEvent == "content_block_delta")
+                    if (currentEvent == "message_start")
+                    {
+                        if (root.TryGetProperty("message", out var startEl))
+                            started = startEl.Deserialize<MessageResponse>();
+                    }
+                    else if (currentEvent == "content_block_start")
+                    {
+                        var block = root.GetProperty("content_block").Deserialize<ContentBlock>()!;
+                        if (block.Type == "tool_use")
+                            toolBlocks[root.GetProperty("index").GetInt32()] = block;
+                    }
+                    else if (currentEvent == "content_block_delta")
                     {
                         var delta = root.GetProperty("delta");
 
@@ -203,10 +219,11 @@ public class ClaudeClient : IDisposable
 
                         if (delta.TryGetProperty("partial_json", out var jsonEl))
                         {
-                            if (!toolInputAccum.TryGetValue(0, out var acc))
+                            var index = root.GetProperty("index").GetInt32();
+                            if (!toolInputAccum.TryGetValue(index, out var acc))
                             {
                                 acc = new System.Text.StringBuilder();
-                                toolInputAccum[0] = acc;
+                                toolInputAccum[index] = acc;
                             }
                             acc.Append(jsonEl.GetString());
                             isToolUse = true;
@@ -219,9 +236,15 @@ public class ClaudeClient : IDisposable
                         if (root.TryGetProperty("message", out var msgEl) && 
                             msgEl.TryGetProperty("usage", out var _))
                         {
-                            // Only a message_stop payload carrying a message with usage produces a
-                            // Done chunk here; a bare message_stop yields nothing.
                             pending.Add(StreamChunk.Done(msgEl.Deserialize<MessageResponse>()!));
+                        }
+                        // A bare message_stop ends a text reply: its Done carries the text, stop
+                        // reason and usage. A tool reply had its Done at message_delta.
+                        else if (!isToolUse)
+                        {
+                            var final = started ?? new MessageResponse();
+                            final.Content = new List<ContentBlock> { new() { Type = "text", Text = sb.ToString() } };
+                            pending.Add(StreamChunk.Done(final));
                         }
                     }
                     else if (currentEvent == "message_delta")
@@ -230,38 +253,45 @@ public class ClaudeClient : IDisposable
                             deltaEl.TryGetProperty("stop_reason", out var reasonEl))
                         {
                             var reason = reasonEl.GetString();
+                            if (started != null) started.StopReason = reason;
                             if (reason == "tool_use")
                             {
                                 isToolUse = true;
                             }
                         }
 
-                        // The tool call is built only once the accumulated JSON is complete enough
-                        // to parse; a parse failure below drops it silently.
-                        if (isToolUse && toolInputAccum.ContainsKey(0))
+                        // The output token count of the closing delta completes message_start's usage.
+                        if (started?.TokenUsage != null && root.TryGetProperty("usage", out var usageEl) &&
+                            usageEl.TryGetProperty("output_tokens", out var outputEl))
+                            started.TokenUsage.OutputTokens = outputEl.GetInt32();
+
+                        // One tool call is built per tool block, named as its content_block_start
+                        // named it; input that does not parse is thrown as an error.
+                        if (isToolUse && toolInputAccum.Count > 0)
                         {
-                            var accumulated = toolInputAccum[0].ToString();
-                            try
+                            var toolCalls = new List<ContentBlock>();
+                            foreach (var (index, accumulated) in toolInputAccum.OrderBy(kv => kv.Key))
                             {
-                                var input = JsonDocument.Parse(accumulated).RootElement;
-                                var toolCall = new ContentBlock
+                                JsonElement input;
+                                try { input = JsonDocument.Parse(accumulated.ToString()).RootElement; }
+                                catch (JsonException ex) { throw new InvalidOperationException($"Tool input is not valid JSON: {accumulated}", ex); }
+                                toolCalls.Add(new ContentBlock
                                 {
                                     Type = "tool_use",
-                                    Id = $"stream_tool_{Guid.NewGuid().ToString("N")[..12]}",
-                                    Name = "write_sql",
+                                    Id = toolBlocks.GetValueOrDefault(index)?.Id ?? $"stream_tool_{Guid.NewGuid().ToString("N")[..12]}",
+                                    Name = toolBlocks.GetValueOrDefault(index)?.Name,
                                     Input = JsonSerializer.SerializeToElement(input)
-                                };
-
-                                var msg = new MessageResponse
-                                {
-                                    Id = $"stream_msg_{Guid.NewGuid().ToString("N")[..12]}",
-                                    Role = "assistant",
-                                    Content = new List<ContentBlock> { toolCall },
-                                    StopReason = "tool_use"
-                                };
-                                pending.Add(StreamChunk.Done(msg));
+                                });
                             }
-                            catch { }
+
+                            var msg = new MessageResponse
+                            {
+                                Id = $"stream_msg_{Guid.NewGuid().ToString("N")[..12]}",
+                                Role = "assistant",
+                                Content = toolCalls,
+                                StopReason = "tool_use"
+                            };
+                            pending.Add(StreamChunk.Done(msg));
                         }
                     }
                 }

@@ -41,10 +41,11 @@ public class ModelOrchestrator : IAgentOrchestrator, IDisposable
         IReadOnlyList<ToolDefinition>? availableTools = null,
         CancellationToken ct = default)
     {
-        var messages = new List<ChatMessage>
-        {
-            ChatMessage.User(userMessage)
-        };
+        // The history holds the earlier turns in order, starting with the user's.
+        var messages = conversationHistory
+            .Select((text, i) => new ChatMessage { Role = i % 2 == 0 ? "user" : "assistant", Content = text })
+            .Append(ChatMessage.User(userMessage))
+            .ToList();
 
         // Multi-turn loop for tool_use
         const int maxRounds = 10;
@@ -83,12 +84,13 @@ public class ModelOrchestrator : IAgentOrchestrator, IDisposable
         if (_directHttp == null)
             throw new InvalidOperationException("HttpClient not initialized");
 
-        // This body carries no tools, so tool definitions are never sent to OpenAI-compatible
-        // providers.
+        // Tools are sent as OpenAI functions; an empty list leaves the member out.
+        var functions = tools?.Select(t => new { type = "function", function = new { name = t.Name, description = t.Description, parameters = t.InputSchema } }).ToList();
         var body = new
         {
             model = _config.FullModelName,
-            messages = messages.Select(m => new { role = m.Role, content = m.Content })
+            messages = messages.Select(m => new { role = m.Role, content = m.Content }),
+            tools = functions is { Count: > 0 } ? functions : null
         };
 
         // If Content holds something the serializer rejects, the message is resent with its role
@@ -96,7 +98,7 @@ public class ModelOrchestrator : IAgentOrchestrator, IDisposable
         string json;
         try
         {
-            json = JsonSerializer.Serialize(body);
+            json = JsonSerializer.Serialize(body, new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
         }
         catch
         {
@@ -116,7 +118,7 @@ public class ModelOrchestrator : IAgentOrchestrator, IDisposable
         // content list.
         return new MessageResponse
         {
-            Content = result.Choices?[0]?.Message?.Content != null
+            Content = result.Choices?.FirstOrDefault()?.Message?.Content != null
                 ? new List<ContentBlock> { new ContentBlock { Type = "text", Text = result.Choices[0]!.Message!.Content! } }
                 : new List<ContentBlock>()
         };
