@@ -98,7 +98,7 @@ public class ModelOrchestrator : IAgentOrchestrator, IDisposable
         string json;
         try
         {
-            json = JsonSerializer.Serialize(body, new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull });
+            json = JsonSerializer.Serialize(body, OmitNulls);
         }
         catch
         {
@@ -163,6 +163,8 @@ public class ModelOrchestrator : IAgentOrchestrator, IDisposable
         _claudeClient?.Dispose();
         _directHttp?.Dispose();
     }
+
+    private static readonly JsonSerializerOptions OmitNulls = new() { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
 
     // --- OpenAI response mapping ---
 
