@@ -25,7 +25,7 @@ public sealed class AgentFixture : IDisposable
     public ServerProcess StartAgent(string aiUrl, string aiKey)
     {
         Directory.CreateDirectory(Path.Combine(Home, "data"));
-        return new ServerProcess("002_part/LocalAgent", Home, new()
+        return new ServerProcess("src/LocalAgent/LocalAgent", Home, new()
         {
             ["XDG_DATA_HOME"] = Path.Combine(Home, "data"), ["AI_BASE_URL"] = aiUrl, ["AI_API_KEY"] = aiKey, ["AI_MODEL_NAME"] = "claude-test",
         });
