@@ -105,7 +105,7 @@ public class CompanyProfileBuilder
             await _txn.CommitAsync();
             return result;
         }
-        catch (Exception ex)
+        catch
         {
             await _txn.RollbackAsync();
             throw;
@@ -174,7 +174,7 @@ public class CompanyProfileBuilder
             VALUES (@cmpId, @divId, @code, @name, @deactivated)
             {(_isPostgres ? $"RETURNING {Q("DeptID")}" : $"; SELECT SCOPE_IDENTITY();")}";
         AddParam(cmd, "@cmpId", cmpId);
-        AddParam(cmd, "@divId", divId.HasValue ? (object)divId.Value : DBNull.Value);
+        AddParam(cmd, "@divId", divId);
         AddParam(cmd, "@code", dept.Code, 15);
         AddParam(cmd, "@name", dept.Name, 30);
         AddParam(cmd, "@deactivated", false);

@@ -127,9 +127,9 @@ public class CompanyQueryService
                     State = reader.IsDBNull(4) ? "" : reader.GetString(4).Trim(),
                     County = reader.IsDBNull(5) ? "" : reader.GetString(5).Trim(),
                     Zip = reader.IsDBNull(6) ? "" : reader.GetString(6).Trim(),
-                    GeoState = (short)reader.GetInt16(7),
-                    GeoCounty = reader.IsDBNull(8) ? (short)0 : (short)reader.GetInt16(8),
-                    GeoCity = reader.IsDBNull(9) ? (short)0 : (short)reader.GetInt16(9),
+                    GeoState = reader.GetInt16(7),
+                    GeoCounty = reader.IsDBNull(8) ? (short)0 : reader.GetInt16(8),
+                    GeoCity = reader.IsDBNull(9) ? (short)0 : reader.GetInt16(9),
                     InCity = !reader.IsDBNull(10) && reader.GetBoolean(10)
                 });
             }
@@ -153,8 +153,8 @@ public class CompanyQueryService
                 {
                     RetID = reader.GetInt32(0),
                     ReturnName = reader.GetString(1).Trim(),
-                    GeoState = (short)reader.GetInt16(2),
-                    FilingFreq = (short)reader.GetInt16(3),
+                    GeoState = reader.GetInt16(2),
+                    FilingFreq = reader.GetInt16(3),
                     DueDay = reader.IsDBNull(4) ? 0 : reader.GetInt32(4)
                 });
             }

@@ -1,5 +1,5 @@
+using System.Data.Common;
 using DorleVik.Engine.Models;
-using System.Text;
 
 namespace DorleVik.Engine;
 
@@ -27,7 +27,7 @@ public class DeterministicParameterBuilder
     /// Build GenerationParameters from a deterministic request.
     /// </summary>
     public async Task<GenerationParameters> BuildAsync(
-        System.Data.Common.DbConnection conn,
+        DbConnection conn,
         DeterministicGenerationRequest request)
     {
         NatLog.Trace(Log, $"Building deterministic parameters: Mode={request.Mode}, " +
@@ -40,7 +40,7 @@ public class DeterministicParameterBuilder
     }
 
     private async Task<GenerationParameters> BuildCreateAsync(
-        System.Data.Common.DbConnection conn,
+        DbConnection conn,
         DeterministicGenerationRequest request)
     {
         var seed = request.Seed ?? Environment.TickCount;
@@ -162,7 +162,7 @@ public class DeterministicParameterBuilder
 
 
     private async Task<GenerationParameters> BuildExistingAsync(
-        System.Data.Common.DbConnection conn,
+        DbConnection conn,
         DeterministicGenerationRequest request)
     {
         if (!request.CmpID.HasValue) throw new InvalidOperationException("CmpID is required for existing mode.");
@@ -296,7 +296,7 @@ public class DeterministicParameterBuilder
         return parameters;
     }
 
-    private async Task<CompanyParams?> QueryCompanyAsync(System.Data.Common.DbConnection conn, int cmpId)
+    private async Task<CompanyParams?> QueryCompanyAsync(DbConnection conn, int cmpId)
     {
         await using var cmd = conn.CreateCommand();
         cmd.CommandText = $"SELECT {Q("Code")}, {Q("Name")}, {Q("GeoState")}\n"
@@ -312,7 +312,7 @@ public class DeterministicParameterBuilder
         };
     }
 
-    private async Task<List<LocationParams>> QueryLocationsAsync(System.Data.Common.DbConnection conn, int cmpId)
+    private async Task<List<LocationParams>> QueryLocationsAsync(DbConnection conn, int cmpId)
     {
         var locations = new List<LocationParams>();
         await using var cmd = conn.CreateCommand();
@@ -347,7 +347,7 @@ public class DeterministicParameterBuilder
         return locations;
     }
 
-    private async Task<List<ReturnParams>> QueryReturnsAsync(System.Data.Common.DbConnection conn, int cmpId)
+    private async Task<List<ReturnParams>> QueryReturnsAsync(DbConnection conn, int cmpId)
     {
         var returns = new List<ReturnParams>();
         await using var cmd = conn.CreateCommand();
@@ -386,7 +386,7 @@ public class DeterministicParameterBuilder
     }
 
     private static async Task<string> GetCountyNameAsync(
-        System.Data.Common.DbConnection conn,
+        DbConnection conn,
         ReferenceDataService refData,
         Dictionary<(short, short), string> cache,
         short geoState,
@@ -450,7 +450,7 @@ public class DeterministicParameterBuilder
         }
     }
 
-    private static void AddParam(System.Data.Common.DbCommand cmd, string name, object? value)
+    private static void AddParam(DbCommand cmd, string name, object? value)
     {
         var p = cmd.CreateParameter();
         p.ParameterName = name;

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using DorleVik.Engine.Models;
 
 namespace DorleVik.Engine;
@@ -24,7 +25,7 @@ public class ReturnConfigurator
     /// <summary>
     /// Discover which returns are missing and return their params.
     /// </summary>
-    public async Task<List<ReturnParams>> DiscoverMissingReturnsAsync(System.Data.Common.DbConnection conn, int cmpId, List<short> geoStates, List<LocationParams> locations)
+    public async Task<List<ReturnParams>> DiscoverMissingReturnsAsync(DbConnection conn, int cmpId, List<short> geoStates, List<LocationParams> locations)
     {
         var existingRetIds = await QueryExistingRetIdsAsync(conn, cmpId);
         var missing = new List<ReturnParams>();
@@ -54,7 +55,7 @@ public class ReturnConfigurator
     /// <summary>
     /// Discover missing state-level returns and configure them in a single transaction.
     /// </summary>
-    public async Task<ReturnConfigurationResult> ConfigureReturnsAsync(System.Data.Common.DbConnection conn, int cmpId, List<short> geoStates, List<LocationParams> locations)
+    public async Task<ReturnConfigurationResult> ConfigureReturnsAsync(DbConnection conn, int cmpId, List<short> geoStates, List<LocationParams> locations)
     {
         var missing = await DiscoverMissingReturnsAsync(conn, cmpId, geoStates, locations);
 
@@ -114,7 +115,7 @@ public class ReturnConfigurator
         };
     }
 
-    private async Task<HashSet<int>> QueryExistingRetIdsAsync(System.Data.Common.DbConnection conn, int cmpId)
+    private async Task<HashSet<int>> QueryExistingRetIdsAsync(DbConnection conn, int cmpId)
     {
         var retIds = new HashSet<int>();
         await using var cmd = conn.CreateCommand();
@@ -126,7 +127,7 @@ public class ReturnConfigurator
         return retIds;
     }
 
-    private async Task<List<ReturnDefinitionInfo>> QueryAllReturnDefinitionsAsync(System.Data.Common.DbConnection conn, short geoState)
+    private async Task<List<ReturnDefinitionInfo>> QueryAllReturnDefinitionsAsync(DbConnection conn, short geoState)
     {
         var results = new List<ReturnDefinitionInfo>();
         await using var cmd = conn.CreateCommand();
@@ -152,18 +153,17 @@ public class ReturnConfigurator
         return results;
     }
 
-    private async Task<bool> ReturnExistsAsync(System.Data.Common.DbConnection conn, int cmpId, int retId, System.Data.Common.DbTransaction? txn = null)
+    private async Task<bool> ReturnExistsAsync(DbConnection conn, int cmpId, int retId, DbTransaction? txn = null)
     {
         await using var cmd = conn.CreateCommand();
         if (txn != null) cmd.Transaction = txn;
         cmd.CommandText = $"SELECT COUNT(1) FROM {Q("ReturnsActive")} WHERE {Q("CmpID")} = @cmpId AND {Q("RetID")} = @retId";
         AddParam(cmd, "@cmpId", cmpId);
         AddParam(cmd, "@retId", retId);
-        var count = (await cmd.ExecuteScalarAsync())!;
-        return Convert.ToInt32(count) > 0;
+        return Convert.ToInt32(await cmd.ExecuteScalarAsync()) > 0;
     }
 
-    private async Task InsertReturnActiveAsync(System.Data.Common.DbConnection conn, int cmpId, ReturnParams ret, System.Data.Common.DbTransaction? txn = null)
+    private async Task InsertReturnActiveAsync(DbConnection conn, int cmpId, ReturnParams ret, DbTransaction? txn = null)
     {
         await using var cmd = conn.CreateCommand();
         if (txn != null) cmd.Transaction = txn;
@@ -179,7 +179,7 @@ public class ReturnConfigurator
         await cmd.ExecuteNonQueryAsync();
     }
 
-    private async Task ExecStoredProcAsync(System.Data.Common.DbConnection conn, string procName, int cmpId, int retId, System.Data.Common.DbTransaction? txn = null)
+    private async Task ExecStoredProcAsync(DbConnection conn, string procName, int cmpId, int retId, DbTransaction? txn = null)
     {
         await using var cmd = conn.CreateCommand();
         if (txn != null) cmd.Transaction = txn;
@@ -189,7 +189,7 @@ public class ReturnConfigurator
         await cmd.ExecuteNonQueryAsync();
     }
 
-    private async Task ExecActivateSchedAsync(System.Data.Common.DbConnection conn, int cmpId, int retId, System.Data.Common.DbTransaction? txn = null)
+    private async Task ExecActivateSchedAsync(DbConnection conn, int cmpId, int retId, DbTransaction? txn = null)
     {
         await using var cmd = conn.CreateCommand();
         if (txn != null) cmd.Transaction = txn;
@@ -199,7 +199,7 @@ public class ReturnConfigurator
         await cmd.ExecuteNonQueryAsync();
     }
 
-    private async Task ExecPpmtSettingsAsync(System.Data.Common.DbConnection conn, int cmpId, int retId, System.Data.Common.DbTransaction? txn = null)
+    private async Task ExecPpmtSettingsAsync(DbConnection conn, int cmpId, int retId, DbTransaction? txn = null)
     {
         await using var cmd = conn.CreateCommand();
         if (txn != null) cmd.Transaction = txn;
@@ -210,7 +210,7 @@ public class ReturnConfigurator
         await cmd.ExecuteNonQueryAsync();
     }
 
-    private static void AddParam(System.Data.Common.DbCommand cmd, string name, object value)
+    private static void AddParam(DbCommand cmd, string name, object value)
     {
         var p = cmd.CreateParameter();
         p.ParameterName = name;

@@ -27,10 +27,7 @@ public class SqlServerProvider : IDatabaseProvider
     /// The connection is returned unopened; the caller opens and disposes it.
     /// </summary>
     public DbConnection CreateConnection(ConnectionInfo connectionInfo)
-    {
-        var connString = connectionInfo.BuildConnectionString();
-        return new SqlConnection(connString);
-    }
+        => new SqlConnection(connectionInfo.BuildConnectionString());
 
     public async Task<int> GetDatabaseVersionAsync(DbConnection connection)
     {

@@ -68,7 +68,7 @@ public class AIProviderConfig
                 try
                 {
                     var json = File.ReadAllText(path);
-                    using var doc = System.Text.Json.JsonDocument.Parse(json);
+                    using var doc = JsonDocument.Parse(json);
                     // Only the "Claude" entry under "AIProviders" is read; timeouts and flags keep
                     // their defaults.
                     if (doc.RootElement.TryGetProperty("AIProviders", out var providers))
@@ -122,7 +122,6 @@ public class AIProviderConfig
 
     public override string ToString()
     {
-        var modelDisplay = FullModelName;
-        return $"Provider: [{modelDisplay}] @ {BaseUrl} (Tools: {SupportsTools}, Stream: {SupportsStream})";
+        return $"Provider: [{FullModelName}] @ {BaseUrl} (Tools: {SupportsTools}, Stream: {SupportsStream})";
     }
 }

@@ -1,5 +1,7 @@
-using System.Net.Http;
+using System.Net;
 using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Diagnostics;
@@ -86,20 +88,19 @@ public class ClaudeClient : IDisposable
         IEnumerable<ChatMessage> messages,
         IEnumerable<ToolDefinition>? tools = null,
         string? systemPrompt = null,
-        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
+        [EnumeratorCancellation] CancellationToken ct = default)
     {
         // Messages and tools are materialized once so the same lists are reused for every retry
         // attempt.
         var originalMessages = messages.ToList();
         var originalTools = tools?.ToList();
-        var originalSystemPrompt = systemPrompt;
 
         var request = new MessageRequest
         {
             Model = _config.FullModelName,
             MaxTokens = 16384, // Max practical for 16k context models like mistral-small
             Stream = true,
-            System = originalSystemPrompt,
+            System = systemPrompt,
             Messages = originalMessages,
             Tools = (_config.SupportsTools && originalTools != null && originalTools.Count > 0)
                 ? originalTools : null
@@ -120,7 +121,7 @@ public class ClaudeClient : IDisposable
             LogRequest(json);
 
             var httpRequest = new HttpRequestMessage(HttpMethod.Post, "v1/messages");
-            httpRequest.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+            httpRequest.Content = new StringContent(json, Encoding.UTF8, "application/json");
             httpRequest.Headers.Add("Accept", "text/event-stream");
 
             // ResponseHeadersRead returns once headers arrive, so the body can be read line by
@@ -129,7 +130,7 @@ public class ClaudeClient : IDisposable
 
             // Each 429 waits its slot in retryDelays, so the full wait before giving up is
             // 5+10+20+5*30 = 185 seconds, plus request time.
-            if ((int)response.StatusCode == 429 && attempt < retryDelays.Length)
+            if (response.StatusCode == HttpStatusCode.TooManyRequests && attempt < retryDelays.Length)
             {
                 var delay = retryDelays[attempt];
                 await Task.Delay(TimeSpan.FromSeconds(delay), ct);
@@ -138,7 +139,7 @@ public class ClaudeClient : IDisposable
 
             // A 400 is thrown with the response body in the message so the caller sees why the
             // request was rejected; other failures carry only the status.
-            if ((int)response.StatusCode == 400)
+            if (response.StatusCode == HttpStatusCode.BadRequest)
             {
                 var errorBody = await response.Content.ReadAsStringAsync();
                 Debug.WriteLine($"[ClaudeClient] 400 Bad Request: {errorBody}");
@@ -150,7 +151,7 @@ public class ClaudeClient : IDisposable
             var stream = await response.Content.ReadAsStreamAsync();
             using var reader = new StreamReader(stream);
 
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             // Set when partial_json arrives or stop_reason is tool_use; it gates building the tool
             // call in the message_delta branch.
             bool isToolUse = false;
@@ -160,7 +161,7 @@ public class ClaudeClient : IDisposable
             string? currentEvent = null;
             // partial_json fragments are kept by their block's index, and each tool block's id and
             // name by the same index from content_block_start.
-            var toolInputAccum = new Dictionary<int, System.Text.StringBuilder>();
+            var toolInputAccum = new Dictionary<int, StringBuilder>();
             var toolBlocks = new Dictionary<int, ContentBlock>();
             // The message_start message, completed by message_delta, is the Done of a text reply.
             MessageResponse? started = null;
@@ -222,7 +223,7 @@ public class ClaudeClient : IDisposable
                             var index = root.GetProperty("index").GetInt32();
                             if (!toolInputAccum.TryGetValue(index, out var acc))
                             {
-                                acc = new System.Text.StringBuilder();
+                                acc = new StringBuilder();
                                 toolInputAccum[index] = acc;
                             }
                             acc.Append(jsonEl.GetString());
@@ -310,7 +311,7 @@ public class ClaudeClient : IDisposable
         _http.Dispose();
     }
 
-    // --- 请求 DTO ---
+    // --- Request DTO ---
 
     private class MessageRequest
     {

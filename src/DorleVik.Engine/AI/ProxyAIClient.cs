@@ -14,7 +14,7 @@ namespace DorleVik.Engine.AI;
 /// ProxyAIClient — sends chat requests through the HTTP proxy endpoint
 /// (api/ai/proxy) instead of calling the AI provider directly.
 /// </summary>
-public class ProxyAIClient : IAIClient, System.IDisposable
+public class ProxyAIClient : IAIClient, IDisposable
 {
     private readonly HttpClient _http;
     private const string Log = "ProxyAIClient";
@@ -31,7 +31,7 @@ public class ProxyAIClient : IAIClient, System.IDisposable
 
     public ProxyAIClient(string proxyBaseUrl, string proxyKey = "")
     {
-        var baseUri = new System.Uri(proxyBaseUrl.TrimEnd('/') + "/");
+        var baseUri = new Uri(proxyBaseUrl.TrimEnd('/') + "/");
 
         // For localhost/loopback certs, accept any
         var handler = new HttpClientHandler();
@@ -44,7 +44,7 @@ public class ProxyAIClient : IAIClient, System.IDisposable
         _http = new HttpClient(handler)
         {
             BaseAddress = baseUri,
-            Timeout = System.TimeSpan.FromMinutes(10),
+            Timeout = TimeSpan.FromMinutes(10),
         };
         // A blank or whitespace-only key sends no X-Proxy-Key header.
         if (!string.IsNullOrWhiteSpace(proxyKey))

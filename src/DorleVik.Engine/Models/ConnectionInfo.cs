@@ -19,7 +19,7 @@ public class ConnectionInfo
     public string? Password { get; set; }
 
     /// <summary>PostgreSQL only: port number.</summary>
-    public int Port { get; set; } = 5432;
+    public int Port { get; set; } = NpgsqlConnection.DefaultPort;
 
     /// <summary>Connection timeout in seconds (default 10).</summary>
     public int ConnectTimeout { get; set; } = 10;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Microsoft.Data.SqlClient;
 
 namespace DorleVik.Engine
 {
