@@ -47,7 +47,7 @@ public class DeterministicParameterBuilder
         var rng = new Random(seed);
         var refData = new ReferenceDataService(_provider, _isPostgres);
 
-        // Resolve MIF month from database_release
+        // Resolve MIF month from DatabaseReleaseInfo
         var releaseInfo = await DatabaseVersionChecker.GetReleaseInfoAsync(conn, _isPostgres);
         var mifMonth = releaseInfo?.MifMonth
             ?? new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
@@ -169,7 +169,7 @@ public class DeterministicParameterBuilder
         var cmpId = request.CmpID.Value;
         NatLog.Trace(Log, $"Building existing mode for CmpID={cmpId}");
 
-        // Resolve MIF month from database_release
+        // Resolve MIF month from DatabaseReleaseInfo
         var releaseInfo = await DatabaseVersionChecker.GetReleaseInfoAsync(conn, _isPostgres);
         var mifMonth = releaseInfo?.MifMonth
             ?? new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);

@@ -182,8 +182,8 @@ public class ProxyAIClient : IAIClient, IDisposable
             }
             else if (evtType == "error")
             {
-                var errMsg = root.TryGetProperty("text", out var et2)
-                    ? et2.GetString() ?? jsonData
+                var errMsg = root.TryGetProperty("text", out var textEl)
+                    ? textEl.GetString() ?? jsonData
                     : jsonData;
                 // The HTTP status was already a success here, because this error arrives inside
                 // the stream, so 0 is passed as the status code.
