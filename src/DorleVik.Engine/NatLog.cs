@@ -8,6 +8,10 @@ public static class NatLog
 
     public static string? LogPath => _logPath;
 
+    /// <summary>The user's own DorleVik/Logs folder, where the log files go.</summary>
+    public static string LogDirectory =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorleVik", "Logs");
+
     public static void Trace(string source, string message) => Write("TRC", source, message);
     public static void Error(string source, string message, Exception? ex = null)
     {
@@ -36,8 +40,7 @@ public static class NatLog
     {
         if (_writer != null) return;
 
-        var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "DorleVik", "Logs");
+        var logDir = LogDirectory;
         Directory.CreateDirectory(logDir);
 
         // Second-resolution name: two starts within the same second map to the same path, and

@@ -72,7 +72,7 @@ public class ClaudeClient : IDisposable
         Debug.WriteLine($"[ClaudeClient] Request Body: {json}");
         try
         {
-            var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DorleVik", "Logs");
+            var logDir = NatLog.LogDirectory;
             Directory.CreateDirectory(logDir);
             var logPath = Path.Combine(logDir, "dorlevik_debug_request.json");
             File.WriteAllText(logPath, json);
