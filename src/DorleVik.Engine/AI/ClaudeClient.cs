@@ -276,11 +276,12 @@ public class ClaudeClient : IDisposable
                                 JsonElement input;
                                 try { input = JsonDocument.Parse(accumulated.ToString()).RootElement; }
                                 catch (JsonException ex) { throw new InvalidOperationException($"Tool input is not valid JSON: {accumulated}", ex); }
+                                var toolBlock = toolBlocks.GetValueOrDefault(index);
                                 toolCalls.Add(new ContentBlock
                                 {
                                     Type = "tool_use",
-                                    Id = toolBlocks.GetValueOrDefault(index)?.Id ?? $"stream_tool_{Guid.NewGuid().ToString("N")[..12]}",
-                                    Name = toolBlocks.GetValueOrDefault(index)?.Name,
+                                    Id = toolBlock?.Id ?? $"stream_tool_{Guid.NewGuid().ToString("N")[..12]}",
+                                    Name = toolBlock?.Name,
                                     Input = JsonSerializer.SerializeToElement(input)
                                 });
                             }
